@@ -51,7 +51,7 @@ namespace FirmwareUpdate.StandIn
         /// <summary>
         /// Carries out one command report and returns the reply that the next GetFeature reads.
         /// </summary>
-        public byte[] Answer(byte[] cmd)
+        public virtual byte[] Answer(byte[] cmd)
         {
             byte[] reply = new byte[0x41];
             DongleState state = State(cmd[3]);

@@ -56,6 +56,36 @@ namespace FirmwareUpdate.Tests
             Helpers.AssertFlash(dongle.State(0), 0x1000, new byte[] { 0xAA });
         }
 
+        /// <summary>
+        /// A dongle whose flash keeps a wrong first byte of every block.
+        /// </summary>
+        private class FaultyFlashDongle : StandInDongle
+        {
+            public override byte[] Answer(byte[] cmd)
+            {
+                if (cmd[5] == 0xB0 && cmd[6] == 0x02)
+                {
+                    cmd[12] ^= 0x01;
+                }
+                return base.Answer(cmd);
+            }
+        }
+
+        [Fact]
+        public void VerifyStopsAtTheFirstBlockThatReadsBackWrong()
+        {
+            Helpers.WriteConfig("Nordic", "app.hex", "");
+            Helpers.WriteHex("NRF528xx", "app.hex", 0x1000, 70);
+            FaultyFlashDongle dongle = new FaultyFlashDongle();
+            using (Form1 form = Helpers.ShowForm(dongle))
+            {
+                string log = Helpers.ClickUpdate(form);
+
+                Assert.EndsWith("Program done\nVerify failed at block 0", log.TrimEnd().Replace("\r", ""));
+            }
+            Assert.True(dongle.State(0).Bootloader);
+        }
+
         [Fact]
         public void WithoutDeviceTheWindowAndUpdateSaySo()
         {
@@ -82,6 +112,7 @@ namespace FirmwareUpdate.Tests
                 Assert.EndsWith("Update success, firmware version 01.02.03.04", log.TrimEnd());
                 Assert.Equal(100, ((ProgressBar)form.Controls["progressBar"]).Value);
             }
+            Assert.Equal(100, SnxHidLibCS.SnxISP_GetISPProcessPos());
             Helpers.AssertFlash(dongle.State(1), 0x3000, app);
         }
 

@@ -145,9 +145,10 @@ namespace FirmwareUpdate
         /// </summary>
         public bool DevOpenForWriteFile(HidDevice targetDev, byte[] cmdBuf, byte[] bufferRead)
         {
+            HidStream hidStream = null;
+
             try
             {
-                HidStream hidStream;
                 if (targetDev.TryOpen(out hidStream))
                 {
                     for (int i = 0; i < nCmdTryTimes; i++)
@@ -166,6 +167,10 @@ namespace FirmwareUpdate
             }
             catch (Exception)
             {
+                if (hidStream != null)
+                {
+                    hidStream.Close();
+                }
                 return false;
             }
             return true;

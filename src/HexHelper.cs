@@ -59,7 +59,7 @@ namespace FirmwareUpdate
 				return false;
 			}
 
-			using (FileStream fileHex = new FileStream(fileName, FileMode.Open))
+			using (FileStream fileHex = new FileStream(fileName, FileMode.Open, FileAccess.Read))
 			{
 				StreamReader srHex = new StreamReader(fileHex);
 
@@ -79,9 +79,12 @@ namespace FirmwareUpdate
 						break;
 
 					// Type 04 records give the upper 16 address bits, and only the first one is
-					// used. A line shorter than 9 characters makes Substring throw.
+					// used. The array grows when an image has more of them. A line shorter than 9
+					// characters makes Substring throw.
 					if (sHex.Substring(7, 2) == "04")
 					{
+						if (k == szAddHeader.Length)
+							Array.Resize(ref szAddHeader, k + 10);
 						szAddHeader[k] = int.Parse(sHex.Substring(9, 4), System.Globalization.NumberStyles.HexNumber);
 						k++;
 					}

@@ -9,7 +9,7 @@ using ZIP;
 namespace FirmwareUpdate
 {
     /// <summary>
-    /// Unpacks the bundled package if it is present, then allows only one running copy of the form.
+    /// Allows only one running copy, which unpacks the bundled package if it is present and shows the form.
     /// </summary>
     static class Program
     {
@@ -22,13 +22,6 @@ namespace FirmwareUpdate
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            // Unpacking runs before the single-instance check, so any launch that finds XVI.zip
-            // beside the executable unpacks it, even when another copy is already running.
-            if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "XVI.zip"))
-            {
-                UnZip();
-            }
-
             // The mutex is named after Application.ProductName, so copies with the same product
             // name share it. The using block keeps the handle open until Application.Run returns,
             // which holds the name for the whole session.
@@ -36,6 +29,13 @@ namespace FirmwareUpdate
             {
                 if (isNewInstance)
                 {
+                    // Only the first copy unpacks, so a second launch leaves the running copy's
+                    // firmware folders alone.
+                    if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "XVI.zip"))
+                    {
+                        UnZip();
+                    }
+
                     Application.Run(new Form1());
                 }
                 else

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace FirmwareUpdate.Tests
@@ -35,6 +37,21 @@ namespace FirmwareUpdate.Tests
                 expected[i] = (byte)((i - 12 < length ? data[offset + i - 12] : 0) ^ 0x55);
             }
             Assert.Equal(expected, packet);
+        }
+
+        [Fact]
+        public void ReadHexFileTakesElevenUpperAddressRecordsFromAFileOpenForReadingElsewhere()
+        {
+            string path = Helpers.BaseDir + "hex/many04.hex";
+            Directory.CreateDirectory(Helpers.BaseDir + "hex");
+            File.WriteAllLines(path, Enumerable.Repeat(":020000040002F8", 11).Concat(new[] { ":0110000001EE", ":00000001FF" }));
+            HexHelper hexHelper = new HexHelper();
+
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.True(hexHelper.ReadHexFile(path));
+            }
+            Assert.Equal(new[] { 0x00021000 }, hexHelper.szAdd);
         }
 
         [Theory]

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
@@ -47,6 +49,32 @@ namespace FirmwareUpdate.Tests
             Assert.Equal(entries["log4net.config"], File.ReadAllBytes(dir + "log4net.config"));
             Assert.Equal(entries["SnxHidLib.DLL"], File.ReadAllBytes(dir + "SnxHidLib.DLL"));
             Assert.False(Directory.Exists(dir + "XVI"));
+        }
+
+        [Fact]
+        public void ASecondCopyLeavesTheRunningCopysFirmwareFoldersAlone()
+        {
+            string dir = Helpers.BaseDir;
+            using (ZipOutputStream zip = new ZipOutputStream(File.Create(dir + "XVI.zip")))
+            {
+                zip.Password = "ZIP_PASSWORD_PLACEHOLDER";
+                zip.PutNextEntry(new ZipEntry("Config.ini"));
+            }
+            Directory.CreateDirectory(dir + "NRF528xx");
+            File.WriteAllText(dir + "NRF528xx/inuse.hex", "in use");
+            // Closes the "Instance already running" box.
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (sender, e) => Application.OpenForms[Application.OpenForms.Count - 1].Close();
+            timer.Start();
+
+            using (new Mutex(true, Application.ProductName))
+            {
+                typeof(CBase).Assembly.EntryPoint.Invoke(null, null);
+            }
+            timer.Dispose();
+            File.Delete(dir + "XVI.zip");
+
+            Assert.True(File.Exists(dir + "NRF528xx/inuse.hex"));
         }
     }
 }

@@ -55,8 +55,6 @@ namespace FirmwareUpdate
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
     
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
-			string s = string.Empty;
-			string strCmd = string.Empty;
 			// Delays passed down are microseconds of busy-wait in USdelay. So 200 means 0.2 ms
 			// before the send and again before the read.
 			int nTimeOut = 200;
@@ -68,8 +66,7 @@ namespace FirmwareUpdate
 			bufferRead[0] = 0;
 
 			returnValue = devTestMgr.SetCmdByBufArray(targetDev, cmdBuf, bufferRead, "SetFeature", 3, nTimeOut);
-			s = devTestMgr.BufferReadParser(bufferRead, "BLFW");
-			bootloaderFW = s;
+			bootloaderFW = devTestMgr.BufferReadParser(bufferRead, "BLFW");
 			return returnValue;
 		}
 
@@ -79,8 +76,6 @@ namespace FirmwareUpdate
 
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string s = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 200;
 
 			cmdBuf[3] = 0x01;
@@ -117,8 +112,6 @@ namespace FirmwareUpdate
 		{
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 0;
 			cmdBuf[3] = 0x01;
 			cmdBuf[4] = 0x01;
@@ -135,8 +128,6 @@ namespace FirmwareUpdate
 		{
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 200;
 			cmdBuf[3] = 0x01;
 			cmdBuf[4] = 0x01;
@@ -155,8 +146,6 @@ namespace FirmwareUpdate
 		{
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 100;
 
 			cmdBuf[3] = 0x01;
@@ -174,8 +163,6 @@ namespace FirmwareUpdate
 		{
 			bool ret = false;
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 0;
 
 			bufferRead[0] = 0;
@@ -225,8 +212,6 @@ namespace FirmwareUpdate
 		public override byte[] Verify(HidDevice targetDev, byte[] dataParams)
 		{
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 0;
 
 			bufferRead[0] = 0;
@@ -247,8 +232,6 @@ namespace FirmwareUpdate
 		{
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 10;
 			IniFile INIFILE = new IniFile(AppDomain.CurrentDomain.BaseDirectory + "Config.ini");
 			nTimeOut = INIFILE.ReadInt("Debug", "VerifyDelayTime", 1);
@@ -288,8 +271,6 @@ namespace FirmwareUpdate
 		{
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 100;
 
 			cmdBuf[3] = 0x01;

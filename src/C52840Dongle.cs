@@ -53,8 +53,6 @@ namespace FirmwareUpdate
 		{
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string s = string.Empty;
-			string strCmd = string.Empty;
 			// 100000 µs, so each try busy-waits 0.1 s before the send and again before the read.
 			int nTimeOut = 100000;
 			bool returnValue;
@@ -65,8 +63,7 @@ namespace FirmwareUpdate
 			bufferRead[0] = 0;
 
 			returnValue = devTestMgr.SetCmdByBufArray(targetDev, cmdBuf, bufferRead, "SetFeature", 3, nTimeOut);
-			s = devTestMgr.BufferReadParser(bufferRead, "BLFW");
-			bootloaderFW = s;
+			bootloaderFW = devTestMgr.BufferReadParser(bufferRead, "BLFW");
 			return returnValue;
 		}
 
@@ -76,8 +73,6 @@ namespace FirmwareUpdate
 
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string s = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 200000;
 
 			cmdBuf[3] = deviceID;
@@ -114,8 +109,6 @@ namespace FirmwareUpdate
 		{
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 100000;
 			cmdBuf[3] = deviceID;
 			cmdBuf[4] = 0x01;
@@ -132,8 +125,6 @@ namespace FirmwareUpdate
 		{
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			// Each send waits both before and after the report. Three sends at 500000 µs busy-wait
 			// about 3 s, and at 100000 µs about 0.6 s. Replies are never read, and "Y" is always
 			// returned.
@@ -164,8 +155,6 @@ namespace FirmwareUpdate
 		{
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 50;
 
 			cmdBuf[3] = deviceID;
@@ -183,8 +172,6 @@ namespace FirmwareUpdate
 		{
 			bool ret = false;
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 0;
 
 			bufferRead[0] = 0;
@@ -247,8 +234,6 @@ namespace FirmwareUpdate
 		public override byte[] Verify(HidDevice targetDev, byte[] dataParams)
 		{
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 0;
 
 			bufferRead[0] = 0;
@@ -266,8 +251,6 @@ namespace FirmwareUpdate
 		{
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 0;
 
 			cmdBuf[3] = deviceID;
@@ -301,8 +284,6 @@ namespace FirmwareUpdate
 		{
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 0;
  
 			cmdBuf[3] = deviceID;
@@ -321,8 +302,6 @@ namespace FirmwareUpdate
 		{
 			byte[] cmdBuf = new byte[targetDev.GetMaxFeatureReportLength()];
 			byte[] bufferRead = new byte[targetDev.GetMaxFeatureReportLength()];
-			string strMode = string.Empty;
-			string strCmd = string.Empty;
 			int nTimeOut = 200;
 
 			cmdBuf[3] = deviceID;

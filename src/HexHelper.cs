@@ -68,12 +68,10 @@ namespace FirmwareUpdate
 				string sAddress = "";
 				string sProgram = "";
 				string sDataLen = "";
-				int j = 0;
 				int k = 0;
 				while (true)
 				{
 					sHex = srHex.ReadLine();
-					j++;
 
 					if (sHex == null)
 						break;

@@ -258,15 +258,15 @@ namespace FirmwareUpdate
             Int64 Stop = 0;
             Int64 Start = 0;
             Int64 Frequency = 0;
-            Int64 Usdelay = 0;
+            Int64 ElapsedTicks = 0;
             QueryPerformanceFrequency(ref Frequency);
-            Int64 Range = (Int64)((delay_Time * Frequency) / 1000000); // us
+            Int64 Range = (delay_Time * Frequency) / 1000000; // us
             QueryPerformanceCounter(ref Start);
 
-            while (Usdelay < Range)
+            while (ElapsedTicks < Range)
             {
                 QueryPerformanceCounter(ref Stop);
-                Usdelay = Stop - Start;
+                ElapsedTicks = Stop - Start;
 
             }
         }
@@ -274,7 +274,7 @@ namespace FirmwareUpdate
         /// Spins until time milliseconds have elapsed, then returns the measured milliseconds,
         /// which is at least time.
         /// </summary>
-        public static double delayUs(double time)
+        public static double delayMs(double time)
         {
             // Set up a stopwatch
             Stopwatch sw = new Stopwatch();
@@ -372,13 +372,13 @@ namespace FirmwareUpdate
                             if (cmdBuf[5] == 0xB0 && cmdBuf[6] == 2 && cmdBuf[7]==0x20)
                             {
                                 startTime = Environment.TickCount;
-                                uint ElapsedSec;
+                                uint ElapsedMs;
                                 do
                                 {
                                     // The uint cast keeps elapsed time correct across the
                                     // TickCount wrap. For example, start int.MaxValue-10 and now
                                     // int.MinValue+10 give 21.
-                                    ElapsedSec =(uint) (System.Environment.TickCount - startTime);
+                                    ElapsedMs =(uint) (System.Environment.TickCount - startTime);
 
                                     try
                                     {
@@ -394,7 +394,7 @@ namespace FirmwareUpdate
                                     {
                                         break;
                                     }
-                                } while (ElapsedSec <= 1000);
+                                } while (ElapsedMs <= 1000);
                             }
                             else
                             {

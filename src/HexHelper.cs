@@ -208,7 +208,7 @@ namespace FirmwareUpdate
 			return true;
 		}
 
-		public bool GetAddressTowRow()
+		public bool GetAddressTwoRow()
 		{
 			return true;
 		}
@@ -247,7 +247,7 @@ namespace FirmwareUpdate
 
 			// Row layout: 2 reserved, 3 data length + 5, 4 0xB0, 5 the value 2, 6 data length, 7
 			// to 10 big-endian address, 11 onward data. The width is 32 + 11.
-			int AddrresEndIndex = 0; //Address結束Index
+			int AddressEndIndex = 0; //Address結束Index
 			int ProgramEndIndex = 0; //Program結束Index
 
 
@@ -256,20 +256,20 @@ namespace FirmwareUpdate
 				if (bEvenRow || j < Length - 1)
 				{
 					//Reserved
-					szProgramBuf[j, AddrresEndIndex + 2] = 0;
+					szProgramBuf[j, AddressEndIndex + 2] = 0;
 
 					//Byte Count
 					DataLength = szLen[j * 2] + szLen[(j * 2) + 1];
-					szProgramBuf[j, AddrresEndIndex + 3] = (byte)(DataLength + 5);
+					szProgramBuf[j, AddressEndIndex + 3] = (byte)(DataLength + 5);
 
 					//Program Type-編程是0xB0，刪除為0xA0
-					szProgramBuf[j, AddrresEndIndex + 4] = 176;
+					szProgramBuf[j, AddressEndIndex + 4] = 176;
 
 					//Program Len Type
-					szProgramBuf[j, AddrresEndIndex + 5] = 2;
+					szProgramBuf[j, AddressEndIndex + 5] = 2;
 
 					//Program Len
-					szProgramBuf[j, AddrresEndIndex + 6] = (byte)DataLength;
+					szProgramBuf[j, AddressEndIndex + 6] = (byte)DataLength;
 
 					byte[] arry = new byte[4];
 					ConvertIntToByteArray(szAdd[z], ref arry);
@@ -285,49 +285,49 @@ namespace FirmwareUpdate
 						z = z + 2;
 					}
 
-					szProgramBuf[j, AddrresEndIndex + 7] = arry[3];
-					szProgramBuf[j, AddrresEndIndex + 8] = arry[2];
-					szProgramBuf[j, AddrresEndIndex + 9] = arry[1];
-					szProgramBuf[j, AddrresEndIndex + 10] = arry[0];
+					szProgramBuf[j, AddressEndIndex + 7] = arry[3];
+					szProgramBuf[j, AddressEndIndex + 8] = arry[2];
+					szProgramBuf[j, AddressEndIndex + 9] = arry[1];
+					szProgramBuf[j, AddressEndIndex + 10] = arry[0];
 				}
 				else
 				{
 					//Reserved
-					szProgramBuf[j, AddrresEndIndex + 2] = 0;
+					szProgramBuf[j, AddressEndIndex + 2] = 0;
 
 					//Byte Count
 					DataLength = szLen[szLen.Length - 1];
-					szProgramBuf[j, AddrresEndIndex + 3] = (byte)(DataLength + 5);
+					szProgramBuf[j, AddressEndIndex + 3] = (byte)(DataLength + 5);
 
 					//Program Type-編程是0xB0，刪除為0xA0
-					szProgramBuf[j, AddrresEndIndex + 4] = 176;
+					szProgramBuf[j, AddressEndIndex + 4] = 176;
 
 					//Program Len Type
-					szProgramBuf[j, AddrresEndIndex + 5] = 2;
+					szProgramBuf[j, AddressEndIndex + 5] = 2;
 
 
 					//Program Len
-					szProgramBuf[j, AddrresEndIndex + 6] = (byte)DataLength;
+					szProgramBuf[j, AddressEndIndex + 6] = (byte)DataLength;
 
 					byte[] arry = new byte[4];
 					ConvertIntToByteArray(szAdd[z], ref arry);
 
-					szProgramBuf[j, AddrresEndIndex + 7] = arry[3];
-					szProgramBuf[j, AddrresEndIndex + 8] = arry[2];
-					szProgramBuf[j, AddrresEndIndex + 9] = arry[1];
-					szProgramBuf[j, AddrresEndIndex + 10] = arry[0];
+					szProgramBuf[j, AddressEndIndex + 7] = arry[3];
+					szProgramBuf[j, AddressEndIndex + 8] = arry[2];
+					szProgramBuf[j, AddressEndIndex + 9] = arry[1];
+					szProgramBuf[j, AddressEndIndex + 10] = arry[0];
 				}
 
 
 				//寫入Program資料
-				for (i = 0; i < szProgramBuf[j, AddrresEndIndex + 6]; i++)
+				for (i = 0; i < szProgramBuf[j, AddressEndIndex + 6]; i++)
 				{
 					if ((ProgramEndIndex + i) < szBin.Length)
 					{
-						szProgramBuf[j, AddrresEndIndex + 11 + i] = szBin[ProgramEndIndex + i];
+						szProgramBuf[j, AddressEndIndex + 11 + i] = szBin[ProgramEndIndex + i];
 					}
 				}
-				ProgramEndIndex = ProgramEndIndex + (szProgramBuf[j, AddrresEndIndex + 6]);
+				ProgramEndIndex = ProgramEndIndex + (szProgramBuf[j, AddressEndIndex + 6]);
 			}
 
 

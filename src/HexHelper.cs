@@ -260,7 +260,7 @@ namespace FirmwareUpdate
 
 					//Byte Count
 					DataLength = szLen[j * 2] + szLen[(j * 2) + 1];
-					szProgramBuf[j, AddressEndIndex + 3] = (byte)(DataLength + 5);
+					szProgramBuf[j, AddressEndIndex + 3] = DataLength + 5;
 
 					//Program Type-編程是0xB0，刪除為0xA0
 					szProgramBuf[j, AddressEndIndex + 4] = 176;
@@ -269,7 +269,7 @@ namespace FirmwareUpdate
 					szProgramBuf[j, AddressEndIndex + 5] = 2;
 
 					//Program Len
-					szProgramBuf[j, AddressEndIndex + 6] = (byte)DataLength;
+					szProgramBuf[j, AddressEndIndex + 6] = DataLength;
 
 					byte[] arry = new byte[4];
 					ConvertIntToByteArray(szAdd[z], ref arry);
@@ -297,7 +297,7 @@ namespace FirmwareUpdate
 
 					//Byte Count
 					DataLength = szLen[szLen.Length - 1];
-					szProgramBuf[j, AddressEndIndex + 3] = (byte)(DataLength + 5);
+					szProgramBuf[j, AddressEndIndex + 3] = DataLength + 5;
 
 					//Program Type-編程是0xB0，刪除為0xA0
 					szProgramBuf[j, AddressEndIndex + 4] = 176;
@@ -307,7 +307,7 @@ namespace FirmwareUpdate
 
 
 					//Program Len
-					szProgramBuf[j, AddressEndIndex + 6] = (byte)DataLength;
+					szProgramBuf[j, AddressEndIndex + 6] = DataLength;
 
 					byte[] arry = new byte[4];
 					ConvertIntToByteArray(szAdd[z], ref arry);

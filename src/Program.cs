@@ -135,24 +135,24 @@ namespace FirmwareUpdate
             IniFile _IniFile = new IniFile(baseDir + "XVI\\Config.ini");
             // A missing key yields "". The path then ends at the XVI folder itself, File.Exists
             // returns false for a directory, and that entry is skipped.
-            string firmwareFile = _IniFile.ReadString("Nordic", "FWFile", "");
-            string firmwareFile2 = _IniFile.ReadString("Nordic", "FWFile2", "");
-            string firmwareFile3 = _IniFile.ReadString("Sonix", "FWFile", "");
-            string firmwareFile4 = _IniFile.ReadString("Sonix", "FWFile2", "");
+            string nordicFile = _IniFile.ReadString("Nordic", "FWFile", "");
+            string nordicFile2 = _IniFile.ReadString("Nordic", "FWFile2", "");
+            string sonixFile = _IniFile.ReadString("Sonix", "FWFile", "");
+            string sonixFile2 = _IniFile.ReadString("Sonix", "FWFile2", "");
 
             // File.Move throws if the target exists. The folder starts empty, so this only matters
             // when both keys name the same file; the first move then takes it and the second
             // source check fails.
-            if (File.Exists(baseDir + "XVI\\" + firmwareFile) && !File.Exists(baseDir + "NRF528xx\\" + firmwareFile))
+            if (File.Exists(baseDir + "XVI\\" + nordicFile) && !File.Exists(baseDir + "NRF528xx\\" + nordicFile))
             {
-                File.Move(baseDir + "XVI\\" + firmwareFile, AppDomain.CurrentDomain.BaseDirectory + "NRF528xx\\" + firmwareFile);
+                File.Move(baseDir + "XVI\\" + nordicFile, AppDomain.CurrentDomain.BaseDirectory + "NRF528xx\\" + nordicFile);
             }
 
-            if (File.Exists(baseDir + "XVI\\" + firmwareFile2) && !File.Exists(baseDir + "NRF528xx\\" + firmwareFile2))
+            if (File.Exists(baseDir + "XVI\\" + nordicFile2) && !File.Exists(baseDir + "NRF528xx\\" + nordicFile2))
             {
-                 if (File.Exists(baseDir + "XVI\\" + firmwareFile2))
+                 if (File.Exists(baseDir + "XVI\\" + nordicFile2))
                 {
-                    File.Move(baseDir + "XVI\\" + firmwareFile2, AppDomain.CurrentDomain.BaseDirectory + "NRF528xx\\" + firmwareFile2);
+                    File.Move(baseDir + "XVI\\" + nordicFile2, AppDomain.CurrentDomain.BaseDirectory + "NRF528xx\\" + nordicFile2);
                 }
             }
 
@@ -169,14 +169,14 @@ namespace FirmwareUpdate
                 folderInfo2.Attributes = System.IO.FileAttributes.Hidden | System.IO.FileAttributes.System;
             }
 
-            if (File.Exists(baseDir + "XVI\\" + firmwareFile3) && !File.Exists(baseDir + "NRF52810+264J\\" + firmwareFile3))
+            if (File.Exists(baseDir + "XVI\\" + sonixFile) && !File.Exists(baseDir + "NRF52810+264J\\" + sonixFile))
             {
-                File.Move(baseDir + "XVI\\" + firmwareFile3, AppDomain.CurrentDomain.BaseDirectory + "NRF52810+264J\\" + firmwareFile3);
+                File.Move(baseDir + "XVI\\" + sonixFile, AppDomain.CurrentDomain.BaseDirectory + "NRF52810+264J\\" + sonixFile);
             }
 
-            if (File.Exists(baseDir + "XVI\\" + firmwareFile4) && !File.Exists(baseDir + "NRF52810+264J\\" + firmwareFile4))
+            if (File.Exists(baseDir + "XVI\\" + sonixFile2) && !File.Exists(baseDir + "NRF52810+264J\\" + sonixFile2))
             {
-                File.Move(baseDir + "XVI\\" + firmwareFile4, AppDomain.CurrentDomain.BaseDirectory + "NRF52810+264J\\" + firmwareFile4);
+                File.Move(baseDir + "XVI\\" + sonixFile2, AppDomain.CurrentDomain.BaseDirectory + "NRF52810+264J\\" + sonixFile2);
             }
 
             // Move other files to main folder.

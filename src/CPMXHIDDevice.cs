@@ -422,14 +422,7 @@ namespace FirmwareUpdate
                                 if (bufferRead[1] != 0x02)
                                 {
                                     hidStream.SetFeature(cmdBuf);
-                                    if (nDelayTime == 0)
-                                    {
-                                        USdelay(nDelayTime);
-                                    }
-                                    else
-                                    {
-                                        USdelay(nDelayTime);
-                                    }
+                                    USdelay(nDelayTime);
                                     hidStream.GetFeature(bufferRead);
                                 }
                             }

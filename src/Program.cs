@@ -150,10 +150,7 @@ namespace FirmwareUpdate
 
             if (File.Exists(baseDir + "XVI\\" + nordicFile2) && !File.Exists(baseDir + "NRF528xx\\" + nordicFile2))
             {
-                 if (File.Exists(baseDir + "XVI\\" + nordicFile2))
-                {
-                    File.Move(baseDir + "XVI\\" + nordicFile2, AppDomain.CurrentDomain.BaseDirectory + "NRF528xx\\" + nordicFile2);
-                }
+                File.Move(baseDir + "XVI\\" + nordicFile2, AppDomain.CurrentDomain.BaseDirectory + "NRF528xx\\" + nordicFile2);
             }
 
             // Delete NRF52810+264J folder if it exists and recreate it.
